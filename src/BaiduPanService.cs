@@ -632,6 +632,7 @@ namespace IxnoLio.Backup.Core
                     pwd = pwd,
                     isbaidu = 1,
                     logId = logId,
+                    isSuccess = false,
                     message = "合并文件失败;httpCode=" + msg.StatusCode.ToString()
                 };
             }
@@ -646,6 +647,7 @@ namespace IxnoLio.Backup.Core
                     pwd = pwd,
                     isbaidu = 1,
                     logId = logId,
+                    isSuccess = false,
                     message = "百度云盘：合并文件异常=" + ex.Message
                 };
             }
