@@ -28,7 +28,7 @@ public class DatabaseTests
         configuration["BackupDatabaseOption:SqlName"] = "backup_limited";
         configuration["BackupDatabaseOption:SqlPwd"] = "Limited_2026";
         configuration.Reload();
-        Assert.DoesNotContain("mysql", service.GetUserDatabase());
+        Assert.Equal(["information_schema"], service.GetUserDatabase());
 
         configuration["BackupDatabaseOption:SqlPwd"] = "wrong";
         configuration.Reload();
