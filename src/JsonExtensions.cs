@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace IxnoLio.Backup.Core;
 
@@ -10,7 +11,7 @@ public static class JsonExtensions
     static JsonSerializerOptions CreateOptions(bool writeIndented, bool ignoreNull) => new JsonSerializerOptions
     {
         WriteIndented = writeIndented,
-        DefaultIgnoreCondition = ignoreNull ? System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull : System.Text.Json.Serialization.JsonIgnoreCondition.Never,
+        DefaultIgnoreCondition = ignoreNull ? JsonIgnoreCondition.WhenWritingNull : JsonIgnoreCondition.Never,
         PropertyNameCaseInsensitive = true,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         Converters = { new LongToDoubleConverter(), new DateTimeConverter() }
