@@ -46,8 +46,8 @@ public class BackupMsSqlService : IBackupDatabaseService
 
     public BackupResult BackupDatabase(string name)
     {
-        // Raw .bak files go to the bak subfolder while zips sit one level up; cleanup only scans
-        // the upper folder, so .bak files are never deleted.
+        // Raw .bak files go to the bak subfolder while zips sit one level up; both folders are
+        // cleaned by the same HoldDays.
         var filePath = AppContext.BaseDirectory + "backup/database/bak";
         if (!System.IO.Directory.Exists(filePath))
         {
@@ -56,6 +56,7 @@ public class BackupMsSqlService : IBackupDatabaseService
 
         Console.WriteLine($"2、删除历史数据 {DateTime.Now.ToString()}");
         _backupBase.DeleteDatabaseHistoryFile(AppContext.BaseDirectory + "backup/database");
+        _backupBase.DeleteDatabaseHistoryFile(filePath);
         // Second-level timestamp keeps names unique unless the same database is backed up twice
         // within one second.
         var fileName = $"{name}_{DateTime.Now.ToString("yyyyMMddHHmmss")}";

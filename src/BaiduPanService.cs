@@ -372,7 +372,7 @@ namespace IxnoLio.Backup.Core
                     };
                 }
                 var httpclient = _httpClientFactory.CreateClient("baidu");
-                var httpResponse = await httpclient.GetAsync($"https://d.pcs.baidu.com/rest/2.0/pcs/file?method=locateupload&appid=YOUR_APP_ID&access_token={_baiduOption.AccessToken}&path={remotePath}&uploadid={uploadid}&upload_version=2.0").ConfigureAwait(false);
+                var httpResponse = await httpclient.GetAsync($"https://d.pcs.baidu.com/rest/2.0/pcs/file?method=locateupload&appid=YOUR_APP_ID&access_token={_baiduOption.AccessToken}&path={Uri.EscapeDataString(remotePath)}&uploadid={uploadid}&upload_version=2.0").ConfigureAwait(false);
 
                 if (httpResponse.IsSuccessStatusCode)
                 {
@@ -508,7 +508,7 @@ namespace IxnoLio.Backup.Core
                     };
                     formData.Add(fileContent, "file");
 
-                    var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, $"{host}" + UploadPartUri + $"?method=upload&access_token={_baiduOption.AccessToken}&type=tempfile&path={remotePath}&uploadid={uploadid}&partseq={partseq}");
+                    var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, $"{host}" + UploadPartUri + $"?method=upload&access_token={_baiduOption.AccessToken}&type=tempfile&path={Uri.EscapeDataString(remotePath)}&uploadid={uploadid}&partseq={partseq}");
                     httpRequestMessage.Content = formData;
                     var httpResponse = await httpclient.SendAsync(httpRequestMessage).ConfigureAwait(false);
 

@@ -35,7 +35,8 @@ public class JwtPayloadParser
         var claims = ParsePayload(jwtToken);
         if (claims.TryGetValue(claimType, out var value))
         {
-            // A claim repeated in the token is a list, and Convert.ChangeType throws for it.
+            // A claim repeated in the token is a List<string>: asked for as that type it comes back
+            // whole, while Convert.ChangeType throws for any other type.
             return (T)Convert.ChangeType(value, typeof(T));
         }
         return default;

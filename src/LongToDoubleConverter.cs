@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace IxnoLio.Backup.Core;
 
 /// <summary>
-/// Numbers are read as double and cut to long, so decimals are dropped, e.g. 12.9 becomes 12;
-/// numeric strings are parsed as well.
+/// Whole numbers are read exactly; other numbers are read as double and cut to long, so decimals
+/// are dropped, e.g. 12.9 becomes 12; numeric strings are parsed as well.
 /// </summary>
 public class LongToDoubleConverter : JsonConverter<long>
 {
@@ -13,7 +13,7 @@ public class LongToDoubleConverter : JsonConverter<long>
     {
         if (reader.TokenType == JsonTokenType.Number)
         {
-            return (long)reader.GetDouble();
+            return reader.TryGetInt64(out var value) ? value : (long)reader.GetDouble();
         }
         else if (reader.TokenType == JsonTokenType.String)
         {

@@ -336,7 +336,7 @@ public class ZalsafenPanService : IZalsafenPanService
     {
         var httpClient = _httpClientFactory.CreateClient("zalsafen");
         // 发送 GET 请求
-        var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, $"/backup/v1/api/backup/perupload");
+        var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, $"/backup/v1/api/backup/perupload?remotePath={Uri.EscapeDataString(remotPath)}&size={size}&fileMd5={block_list}");
         httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
           "Bearer", _zalsafenOption.AccessToken);
 
@@ -393,7 +393,7 @@ public class ZalsafenPanService : IZalsafenPanService
         string _accessToken = _zalsafenOption.AccessToken;
         // The access token and the target path travel in the query string here. For the merge
         // request they go in a JSON body instead.
-        var fullUrl = $"{host}{UploadPartUri}?method=upload&userId={userId}&access_token={_accessToken}&path={remotePath}&uploadId={uploadid}&partseq={partseq}";
+        var fullUrl = $"{host}{UploadPartUri}?method=upload&userId={userId}&access_token={_accessToken}&path={Uri.EscapeDataString(remotePath)}&uploadId={uploadid}&partseq={partseq}";
 
         var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, fullUrl);
         httpRequestMessage.Content = formData;

@@ -1,8 +1,8 @@
 // Stand-in for Baidu's open platform and pan, and for the backup gateway with its upload host,
 // which these machines cannot reach. It issues and checks tokens, keeps each upload's parts,
-// merges them after checking each part's MD5 and the total size into its data folder, counts the
-// quota from what it holds, and keeps upload logs and space reports. Token renewal and sign-in
-// accept only the accounts in appsettings.json.
+// merges them after checking each part's MD5, the total size and what the pre-upload declared
+// into its data folder, counts the quota from what it holds, and keeps upload logs and space
+// reports. Token renewal and sign-in accept only the accounts in appsettings.json.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -30,10 +30,12 @@ string Md5(byte[] bytes) => Convert.ToHexStringLower(MD5.HashData(bytes));
 bool BaiduToken(HttpRequest request) => baiduTokens.ContainsKey(request.Query["access_token"].ToString());
 string? GatewayUser(HttpRequest request) =>
     gatewayTokens.GetValueOrDefault(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
-string NewUpload(string folder)
+string Declared(string path, long size, string[] md5s) => $"{path}|{size}|{string.Join(",", md5s)}";
+// Opens an upload that remembers the path, size and part MD5s that its pre-upload declared.
+string NewUpload(string folder, string declared)
 {
     var id = NewToken();
-    uploads[id] = new Upload(folder);
+    uploads[id] = new Upload(folder, declared);
     return id;
 }
 
@@ -59,6 +61,7 @@ string? Merge(string uploadId, string folder, string path, long size, string[] m
     }
     if (md5s.Length == 0 || upload.Parts.Count != md5s.Length) return "part list mismatch";
     if (upload.Parts.Values.Sum(x => (long)x.Length) != size) return "size mismatch";
+    if (upload.Declared != Declared(path, size, md5s)) return "not what the pre-upload declared";
     var target = Path.Combine(data, folder, path.TrimStart('/'));
     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
     using (var file = File.Create(target))
@@ -99,12 +102,12 @@ app.MapPost("/rest/2.0/xpan/file", async (HttpRequest request) =>
 {
     if (!BaiduToken(request)) return Results.Json(new { errno = -6 });
     var form = await request.ReadFormAsync();
-    if (request.Query["method"] == "precreate")
-        return Results.Json(new { errno = 0, uploadid = NewUpload(baiduFolder) });
     var path = form["path"].ToString();
     var size = long.Parse(form["size"].ToString());
-    var error = Merge(form["uploadid"].ToString(), baiduFolder, path, size,
-        JsonSerializer.Deserialize<string[]>(form["block_list"].ToString()) ?? []);
+    var md5s = JsonSerializer.Deserialize<string[]>(form["block_list"].ToString()) ?? [];
+    if (request.Query["method"] == "precreate")
+        return Results.Json(new { errno = 0, uploadid = NewUpload(baiduFolder, Declared(path, size, md5s)) });
+    var error = Merge(form["uploadid"].ToString(), baiduFolder, path, size, md5s);
     return error == null
         ? Results.Json(new { errno = 0, fs_id = Interlocked.Increment(ref lastId), size, path })
         : Results.Json(new { errno = 10, errmsg = error });
@@ -133,7 +136,9 @@ app.MapPost("/account/api/auth/login", async (HttpRequest request) =>
     return Results.Json(new { code = 200, result = new { accessToken, refreshToken = NewToken() } });
 });
 app.MapGet("/backup/v1/api/backup/perupload", (HttpRequest request) => GatewayUser(request) is { } user
-    ? Results.Json(new { code = 200, result = NewUpload(Path.Combine("zalsafen", user)), message = "ok" })
+    ? Results.Json(new { code = 200, message = "ok", result = NewUpload(Path.Combine("zalsafen", user), Declared(
+        request.Query["remotePath"].ToString(), long.TryParse(request.Query["size"], out var size) ? size : -1,
+        request.Query["fileMd5"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries))) })
     : Results.Unauthorized());
 app.MapPost("/backup/filepart", async (HttpRequest request) =>
 {
@@ -186,7 +191,7 @@ app.MapPost("/backup/v1/api/space/insert", async (HttpRequest request) =>
 
 app.Run();
 
-record Upload(string Folder)
+record Upload(string Folder, string Declared)
 {
     public ConcurrentDictionary<int, byte[]> Parts { get; } = new();
 }

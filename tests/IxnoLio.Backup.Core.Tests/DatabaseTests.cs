@@ -43,7 +43,12 @@ public class DatabaseTests
                     $"INSERT INTO {name}.orders VALUES (1, 'first-order'), (2, 'second-order')");
         try
         {
-            var service = Library.Services().GetRequiredService<IBackupDatabaseService>();
+            var configuration = Library.Configuration();
+            configuration["BackupDatabaseOption:HoldDays"] = "0";
+            var service = Library.Services(configuration).GetRequiredService<IBackupDatabaseService>();
+            var staleBak = AppContext.BaseDirectory + "backup/database/bak/stale.bak";
+            Directory.CreateDirectory(Path.GetDirectoryName(staleBak)!);
+            File.WriteAllText(staleBak, "old dump");
 
             var databases = service.GetUserDatabase();
             Assert.Contains(name, databases);
@@ -54,6 +59,7 @@ public class DatabaseTests
             Assert.Equal(20, result.FilePwd.Length);
             Assert.Equal(Path.GetFullPath(AppContext.BaseDirectory + "backup/database"), Path.GetFullPath(result.FileDir));
             Assert.True(File.Exists(AppContext.BaseDirectory + $"backup/database/bak/{Path.GetFileNameWithoutExtension(result.FileName)}.bak"));
+            Assert.False(File.Exists(staleBak));
             var dump = Library.ReadZip(result.FileUrl, result.FilePwd).Single();
             Assert.EndsWith(".bak", dump.Key);
             Assert.Contains("first-order", dump.Value);
