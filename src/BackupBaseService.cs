@@ -169,7 +169,7 @@ public class BackupBaseService : IBackupService
         foreach (string dir in dirs)
         {
             string dirName = Path.Combine(zipDirEntry, Path.GetFileName(dir));
-            AddDirectoryToZip(zip, (string)dir, (string)dirName);
+            AddDirectoryToZip(zip, dir, dirName);
         }
     }
 }

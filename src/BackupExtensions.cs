@@ -38,11 +38,11 @@ public static class BackupExtensions
         services.AddSingleton<ISqlSugarClient>(provider =>
         {
 
-            var _backupDatabaseOption = provider.GetRequiredService<IOptionsMonitor<BackupDatabaseOption>>();
+            var backupDatabaseOption = provider.GetRequiredService<IOptionsMonitor<BackupDatabaseOption>>();
             // Connects to master, which lets the client list every database and run backups.
             // Certificate validation is skipped.
-            var conn = $"Data Source={_backupDatabaseOption.CurrentValue.SqlServer};Initial Catalog=master;User ID={_backupDatabaseOption.CurrentValue.SqlName};Password={_backupDatabaseOption.CurrentValue.SqlPwd};Connection Timeout=60;Encrypt=True;TrustServerCertificate=True;";
-            Console.WriteLine($"注入数据库={_backupDatabaseOption.CurrentValue.SqlServer}");
+            var conn = $"Data Source={backupDatabaseOption.CurrentValue.SqlServer};Initial Catalog=master;User ID={backupDatabaseOption.CurrentValue.SqlName};Password={backupDatabaseOption.CurrentValue.SqlPwd};Connection Timeout=60;Encrypt=True;TrustServerCertificate=True;";
+            Console.WriteLine($"注入数据库={backupDatabaseOption.CurrentValue.SqlServer}");
             var scope = new SqlSugarScope(new ConnectionConfig()
             {
                 DbType = type,
@@ -52,7 +52,7 @@ public static class BackupExtensions
 
             // On reload the same client is repointed, so services already holding it follow the
             // change.
-            _backupDatabaseOption.OnChange(opt =>
+            backupDatabaseOption.OnChange(opt =>
             {
                 try
                 {
@@ -83,9 +83,6 @@ public static class BackupExtensions
     /// <returns></returns>
     public static IServiceCollection AddBackupService(this IServiceCollection services)
     {
-        // This provider is built but not used.
-        var provider = services.BuildServiceProvider();
-
         services.AddHttpClient();
         services.AddSingleton<IBackupService, BackupBaseService>();
         return services;
