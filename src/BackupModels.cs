@@ -96,12 +96,12 @@ public class SplitFileItem
     public int Seq { get; set; }
     public  byte[] FileBytes { get; set; } = new byte[] { };
 }
-public class BaiduResponse: BaiduBase1
+public class BaiduResponse: BaiduErrnoBase
 {
     public string uploadid { get; set; } = "";
 }
 
-public class BaiduUrlResponse : BaiduBase2
+public class BaiduUrlResponse : BaiduErrorCodeBase
 {
     public List<UrlItem> servers { get; set; } = new List<UrlItem>();
 }
@@ -120,18 +120,18 @@ public class UploadPartItemResponse : PartItemResponse
 {
     public string message { get; set; } = "";
 }
-public class BaiduBase2
+public class BaiduErrorCodeBase
 {
     public int error_code { get; set; }
 }
-public class BaiduBase1
+public class BaiduErrnoBase
 {
     /// <summary>
     /// Defaults to -1 so a response missing errno is not taken as 0.
     /// </summary>
     public int errno { get; set; } = -1;
 }
-public class BaiduQuota : BaiduBase1
+public class BaiduQuota : BaiduErrnoBase
 {
     /// <summary>
     /// 总空间大小
@@ -152,7 +152,7 @@ public class BaiduQuota : BaiduBase1
     public Int64 free { get; set; }
 }
 
-public class BaiduUserInfo : BaiduBase1
+public class BaiduUserInfo : BaiduErrnoBase
 {
     public int vip_type { get; set; }
     public Int64 uk { get; set; }
