@@ -227,7 +227,7 @@ namespace IxnoLio.Backup.Core
             }
 
             //合并文件
-            return await MergetFile(logId, remotePath, fileList.Sum(a => a.Length).ToString(), block_list, uploadid, host, pwd);
+            return await MergetFile(logId, remotePath, sizeTotal, block_list, uploadid, host, pwd);
 
         }
 
@@ -335,7 +335,7 @@ namespace IxnoLio.Backup.Core
                             fitem.Seq = i;
                             // A short read marks the last chunk; when the file length is an exact
                             // multiple of 4 MB, one more read returns 0 bytes and ends the loop.
-                            lastPage = (buffer.Length == SplitSize) ? false : true;
+                            lastPage = buffer.Length != SplitSize;
                             // The empty final read is not kept, so no zero-length part is ever
                             // sent.
                             if (buffer.Length != 0)
@@ -421,7 +421,7 @@ namespace IxnoLio.Backup.Core
         /// <summary>
         /// 预上传文件获取uploadid
         /// </summary>
-        private async Task<ZalsafenApiResult<string>> PreCreateUpload(string remotPath, string size, string block_list)
+        private async Task<ZalsafenApiResult<string>> PreCreateUpload(string remotePath, string size, string block_list)
         {
             try
             {
@@ -430,7 +430,7 @@ namespace IxnoLio.Backup.Core
                 //        rtype 文件命名策略。默认0:不重命名，返回冲突 1：只要 path 路径（包括文件名）冲突，进行重命名 ，2：当 path 冲突且 block_list 不同时，进行重命名 ，3：当云端存在同名文件时，对该文件进行覆盖
                 //path 必须和 uploadid 中包含的路径一致。
                 var postData = new Dictionary<string, string>(){
-                        {"path",remotPath},
+                        {"path",remotePath},
                         {"size",size},
                         {"isdir","0"},
                         {"block_list","["+block_list+"]"},
@@ -438,21 +438,21 @@ namespace IxnoLio.Backup.Core
                         {"rtype","3"}
                     };
                 var content = new FormUrlEncodedContent(postData);
-                var httpRequest = new HttpRequestMessage(HttpMethod.Post, "https://pan.baidu.com/rest/2.0/xpan/file?method=precreate&access_token=" + _baiduOption.AccessToken);
+                var httpRequest = new HttpRequestMessage(HttpMethod.Post, "https://pan.baidu.com" + PreCreateUri + "?method=precreate&access_token=" + _baiduOption.AccessToken);
                 httpRequest.Content = content;
                 var httpResponse = await httpclient.SendAsync(httpRequest).ConfigureAwait(false);
 
 
                 if (httpResponse.IsSuccessStatusCode)
                 {
-                    var content1 = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var presExec = content1.ToObject<BaiduResponse>();
-                    if (presExec != null && presExec.errno == 0)
+                    var responseBody = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    var preCreate = responseBody.ToObject<BaiduResponse>();
+                    if (preCreate != null && preCreate.errno == 0)
                     {
                         return new ZalsafenApiResult<string>()
                         {
                             code = 200,
-                            result = presExec.uploadid,
+                            result = preCreate.uploadid,
                             message = "获取预上传编号成功"
                         };
                     }
@@ -519,32 +519,32 @@ namespace IxnoLio.Backup.Core
                         string contents = System.Text.Encoding.UTF8.GetString(responseBytes);
 
 
-                        var presExec = contents.ToObject<PartItemResponse>();
+                        var partResponse = contents.ToObject<PartItemResponse>();
                         // A body that does not map still yields a failed result carrying this
                         // part's seq, so the retry loop can find it.
-                        if (presExec == null)
+                        if (partResponse == null)
                         {
-                            presExec = new PartItemResponse()
+                            partResponse = new PartItemResponse()
                             {
                                 isSucc = false,
                                 md5 = "",
                                 seq = partseq
                             };
                         }
-                        if (presExec.md5.Length > 10)
+                        if (partResponse.md5.Length > 10)
                         {
-                            presExec.isSucc = true;
+                            partResponse.isSucc = true;
                         }
                         else
                         {
-                            presExec.isSucc = false;
+                            partResponse.isSucc = false;
                         }
                         Console.WriteLine($"{DateTime.Now.ToString()}" + " -- 返回值 -- " + contents + " -- 分片：" + partseq.ToString());
                         return new UploadPartItemResponse()
                         {
-                            isSucc = presExec.isSucc,
-                            md5 = presExec.md5,
-                            seq = presExec.seq,
+                            isSucc = partResponse.isSucc,
+                            md5 = partResponse.md5,
+                            seq = partResponse.seq,
                             message = $"分片：{partseq} 上传成功"
                         };
                     }
@@ -592,7 +592,7 @@ namespace IxnoLio.Backup.Core
                         {"rtype","3"}
                     };
                 var content = new FormUrlEncodedContent(postData);
-                var httpRequest = new HttpRequestMessage(HttpMethod.Post, "https://pan.baidu.com/rest/2.0/xpan/file?method=create&access_token=" + _baiduOption.AccessToken);
+                var httpRequest = new HttpRequestMessage(HttpMethod.Post, "https://pan.baidu.com" + CreateUri + "?method=create&access_token=" + _baiduOption.AccessToken);
                 httpRequest.Content = content;
                 var msg = await httpclient.SendAsync(httpRequest).ConfigureAwait(false);
 
@@ -600,19 +600,19 @@ namespace IxnoLio.Backup.Core
 
                 if (msg.IsSuccessStatusCode)
                 {
-                    var responeBody = await msg.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    Console.WriteLine($"{DateTime.Now} 百度合并文件返回： {responeBody}");
-                    var presExec = responeBody.ToObject<BaidCreatFileResponse>();
-                    if (presExec != null)
+                    var responseBody = await msg.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    Console.WriteLine($"{DateTime.Now} 百度合并文件返回： {responseBody}");
+                    var createResponse = responseBody.ToObject<BaidCreatFileResponse>();
+                    if (createResponse != null)
                     {
-                        if (presExec.errno == 0)
+                        if (createResponse.errno == 0)
                         {
-                            Console.WriteLine($"{DateTime.Now} 百度合并文件返回2： {presExec.ToJson()}");
+                            Console.WriteLine($"{DateTime.Now} 百度合并文件返回2： {createResponse.ToJson()}");
                             return new UploadResult()
                             {
-                                size = presExec.size,
-                                path = presExec.path,
-                                id = presExec.fs_id.ToString(),
+                                size = createResponse.size,
+                                path = createResponse.path,
+                                id = createResponse.fs_id.ToString(),
                                 host = host,
                                 pwd = pwd,
                                 isbaidu = 1,
