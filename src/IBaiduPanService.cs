@@ -1,5 +1,3 @@
-using IxnoLio.Backup.Core;
-
 namespace IxnoLio.Backup.Core;
 
 /// <summary>
