@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Options;
-using IxnoLio.Backup.Core;
 
 namespace IxnoLio.Backup.Core;
 
@@ -56,13 +55,13 @@ public class ZalsafenPanService : IZalsafenPanService
     /// <returns></returns>
     public async Task UpdateZalsafenOption(string loginName, string loginPwd)
     {
-        Dictionary<string, string> params_ = new Dictionary<string, string>();
-        params_.Add("account", loginName);
-        params_.Add("password", loginPwd);
-        params_.Add("codeId", "1001");
-        params_.Add("verCode", "1111");
+        Dictionary<string, string> loginParams = new Dictionary<string, string>();
+        loginParams.Add("account", loginName);
+        loginParams.Add("password", loginPwd);
+        loginParams.Add("codeId", "1001");
+        loginParams.Add("verCode", "1111");
         var httpClient = _httpClientFactory.CreateClient("zalsafen");
-        HttpContent content = new StringContent(params_.ToJson());
+        HttpContent content = new StringContent(loginParams.ToJson());
         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
         var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, "/account/api/auth/login")
@@ -75,12 +74,12 @@ public class ZalsafenPanService : IZalsafenPanService
         if (response.IsSuccessStatusCode)
         {
             var nodeVal = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
-            var _expr = nodeVal.ToObject<ZalsafenLoginRespone>();
+            var loginResponse = nodeVal.ToObject<ZalsafenLoginRespone>();
             // A rejected login stores IsUse = 0 with empty tokens and persists that state. Any
             // previous tokens are therefore lost.
-            if (_expr != null && _expr.code == 200)
+            if (loginResponse != null && loginResponse.code == 200)
             {
-                _zalsafenOption = new ZalsafenOption() { RefreshToken = _expr.result.refreshToken, AccessToken = _expr.result.accessToken, IsUse = 1 };
+                _zalsafenOption = new ZalsafenOption() { RefreshToken = loginResponse.result.refreshToken, AccessToken = loginResponse.result.accessToken, IsUse = 1 };
             }
             else
             {
@@ -98,29 +97,24 @@ public class ZalsafenPanService : IZalsafenPanService
     {
         // Only the three token fields under ZalsafenOption are rewritten. Every other setting in
         // zalsafen.json is kept as it was.
-        JsonNode _item = JsonNode.Parse(await File.ReadAllTextAsync("zalsafen.json"));
-        if (_item != null)
+        JsonNode jsonObj = JsonNode.Parse(await File.ReadAllTextAsync("zalsafen.json"));
+        if (jsonObj != null)
         {
-            _item["ZalsafenOption"]["AccessToken"] = option.AccessToken;
-            _item["ZalsafenOption"]["RefreshToken"] = option.RefreshToken;
-            _item["ZalsafenOption"]["IsUse"] = option.IsUse;
+            jsonObj["ZalsafenOption"]["AccessToken"] = option.AccessToken;
+            jsonObj["ZalsafenOption"]["RefreshToken"] = option.RefreshToken;
+            jsonObj["ZalsafenOption"]["IsUse"] = option.IsUse;
 
-            var path = @"zalsafen.json";
-            var _hh = _item.ToJsonString(new JsonSerializerOptions
+            var json = jsonObj.ToJsonString(new JsonSerializerOptions
             {
                 WriteIndented = true, // 美化输出
                 Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
             });
-            await File.WriteAllTextAsync(path, _hh);
+            await File.WriteAllTextAsync("zalsafen.json", json);
         }
     }
 
     public async Task<UploadResult> UploadFile(long logId, string host, string filePath, string remotePath, string pwd)
     {
-        string size;
-        string block_list;
-        string uploadid;
-        ZalsafenApiResult<string> uploadPreRep;
         Console.WriteLine("1、文件分片 " + DateTime.Now.ToString() + " -- " + filePath + " -- " + remotePath);
 
         #region 分片
@@ -128,14 +122,14 @@ public class ZalsafenPanService : IZalsafenPanService
         List<SplitFileItem> fileList = GetSplitFile(filePath);
         // The total size and the comma-joined chunk MD5s, in seq order, are sent both to the
         // pre-upload call and to the merge. Both calls need the same values.
-        size = fileList.Sum(x => x.Length).ToString();
-        block_list = string.Join(",", fileList.Select(x => x.Md5).ToList());
+        var size = fileList.Sum(x => x.Length).ToString();
+        var block_list = string.Join(",", fileList.Select(x => x.Md5).ToList());
         #endregion
 
         #region 预上传请求
 
-        uploadid = "";
-        uploadPreRep = await PreCreateUpload(remotePath, size, block_list);
+        var uploadid = "";
+        var uploadPreRep = await PreCreateUpload(remotePath, size, block_list);
        
         if (uploadPreRep.code==200)
         {
@@ -224,7 +218,7 @@ public class ZalsafenPanService : IZalsafenPanService
         #endregion
         Console.WriteLine("5、合并文件开始 " + DateTime.Now.ToString() + " -- " + host);
 
-        return  await MergetFile(logId, host, remotePath, fileList.Sum(a=>a.Length).ToString(), block_list, uploadid, pwd);
+        return  await MergetFile(logId, host, remotePath, size, block_list, uploadid, pwd);
     }
 
     #region 私有处理
@@ -253,47 +247,47 @@ public class ZalsafenPanService : IZalsafenPanService
         // streamed in fixed 4 MiB pieces.
         if (fileInfo.Length <= SplitSize)
         {
-            var _item = new SplitFileItem();
-            _item.FileBytes = File.ReadAllBytes(filePath);
-            _item.Length = fileInfo.Length;
-            _item.Md5 = GetByteMd5(_item.FileBytes);
-            _item.Seq = 0;
-            result.Add(_item);
+            var item = new SplitFileItem();
+            item.FileBytes = File.ReadAllBytes(filePath);
+            item.Length = fileInfo.Length;
+            item.Md5 = GetByteMd5(item.FileBytes);
+            item.Seq = 0;
+            result.Add(item);
         }
         else
         {
-            using (System.IO.FileStream _fileStream = File.OpenRead(filePath))
+            using (System.IO.FileStream fileStream = File.OpenRead(filePath))
             {
-                using (System.IO.BinaryReader _fileReader = new System.IO.BinaryReader(_fileStream))
+                using (System.IO.BinaryReader fileReader = new System.IO.BinaryReader(fileStream))
                 {
                     bool isFinish = false;
                     int seq = 0;
                     //读到文件末尾退出
                     while (!isFinish)
                     {
-                        SplitFileItem _item = new SplitFileItem();
+                        SplitFileItem item = new SplitFileItem();
                         //只返回指定的字节流数，所以后面需要通过索引转为真实的分块数据
-                        byte[] tmpBuffer = _fileReader.ReadBytes(SplitSize);
+                        byte[] tmpBuffer = fileReader.ReadBytes(SplitSize);
                         //获取文件分块的md5
                         string md5 = GetByteMd5(tmpBuffer);
-                        _item.FileBytes = tmpBuffer;
-                        _item.Md5 = md5;
-                        _item.Length = tmpBuffer.Length;
-                        _item.Seq = seq;
+                        item.FileBytes = tmpBuffer;
+                        item.Md5 = md5;
+                        item.Length = tmpBuffer.Length;
+                        item.Seq = seq;
                         // A short read, including a zero-length one, marks the end of the file.
                         // Example: a 10 MiB file gives chunks of 4, 4 and 2 MiB. An exact multiple
                         // of 4 MiB ends with an empty read, which is not added to the list, so seq
                         // still matches list position.
-                        isFinish = tmpBuffer.Length == SplitSize ? false : true;
+                        isFinish = tmpBuffer.Length != SplitSize;
                         if (tmpBuffer.Length > 0)
                         {
-                            result.Add(_item);
+                            result.Add(item);
                         }
 
                         seq++;
                     }
-                _fileReader.Close();
-                _fileStream.Close();
+                fileReader.Close();
+                fileStream.Close();
                 }
             }
         }
@@ -328,15 +322,15 @@ public class ZalsafenPanService : IZalsafenPanService
     /// <summary>
     /// 预创建接口
     /// </summary>
-    /// <param name="remotPath"></param>
+    /// <param name="remotePath"></param>
     /// <param name="size"></param>
     /// <param name="block_list"></param>
     /// <returns></returns>
-    private async Task<ZalsafenApiResult<string>> PreCreateUpload(string remotPath, string size,  string block_list)
+    private async Task<ZalsafenApiResult<string>> PreCreateUpload(string remotePath, string size,  string block_list)
     {
         var httpClient = _httpClientFactory.CreateClient("zalsafen");
         // 发送 GET 请求
-        var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, $"/backup/v1/api/backup/perupload?remotePath={Uri.EscapeDataString(remotPath)}&size={size}&fileMd5={block_list}");
+        var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, $"/backup/v1/api/backup/perupload?remotePath={Uri.EscapeDataString(remotePath)}&size={size}&fileMd5={block_list}");
         httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
           "Bearer", _zalsafenOption.AccessToken);
 
@@ -344,15 +338,15 @@ public class ZalsafenPanService : IZalsafenPanService
         if (response.IsSuccessStatusCode)
         {
             var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var rre = responseString.ToObject<ZalsafenApiResult<string>>();
-            if(rre==null)
+            var preCreate = responseString.ToObject<ZalsafenApiResult<string>>();
+            if(preCreate==null)
             {
-                rre = new ZalsafenApiResult<string>();
-                rre.code = 500;
-                rre.result = "0";
-                rre.message = "preid is null";
+                preCreate = new ZalsafenApiResult<string>();
+                preCreate.code = 500;
+                preCreate.result = "0";
+                preCreate.message = "preid is null";
             }
-            return rre;
+            return preCreate;
         }
         return new ZalsafenApiResult<string>() { code = 500, result = "1", message= response.StatusCode.ToString() };
     }
@@ -390,10 +384,9 @@ public class ZalsafenPanService : IZalsafenPanService
 
         // 发送Post请求
         var userId = JwtPayloadParser.GetClaimValue<long>(_zalsafenOption.AccessToken, "UserId");
-        string _accessToken = _zalsafenOption.AccessToken;
         // The access token and the target path travel in the query string here. For the merge
         // request they go in a JSON body instead.
-        var fullUrl = $"{host}{UploadPartUri}?method=upload&userId={userId}&access_token={_accessToken}&path={Uri.EscapeDataString(remotePath)}&uploadId={uploadid}&partseq={partseq}";
+        var fullUrl = $"{host}{UploadPartUri}?method=upload&userId={userId}&access_token={_zalsafenOption.AccessToken}&path={Uri.EscapeDataString(remotePath)}&uploadId={uploadid}&partseq={partseq}";
 
         var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, fullUrl);
         httpRequestMessage.Content = formData;
@@ -406,28 +399,28 @@ public class ZalsafenPanService : IZalsafenPanService
                 string hostResponse = System.Text.Encoding.UTF8.GetString(responseBytes);
 
                 Console.WriteLine(hostResponse);
-                var _resp = hostResponse.ToObject<PartItemResponse>();
+                var partResponse = hostResponse.ToObject<PartItemResponse>();
                 // A body that cannot be parsed becomes a failed result carrying this chunk's seq,
                 // so the retry logic still knows which chunk to resend.
-                if (_resp == null) _resp = new PartItemResponse() { isSucc = false, md5 = "", seq = partseq };
+                if (partResponse == null) partResponse = new PartItemResponse() { isSucc = false, md5 = "", seq = partseq };
                 // A chunk counts as uploaded only when the server echoes an MD5 longer than 10
                 // characters. An HTTP success alone is not enough.
-                if (_resp.md5.Length > 10)
+                if (partResponse.md5.Length > 10)
                 {
-                    _resp.isSucc = true;
+                    partResponse.isSucc = true;
                 }
                 else
                 {
-                    _resp.isSucc = false;
+                    partResponse.isSucc = false;
                 }
                 Console.WriteLine($"{DateTime.Now.ToString()} -- 返回值 -- {hostResponse} -- 分片：{partseq}");
                 
                 return new UploadPartItemResponse()
                 {
-                    isSucc = _resp.isSucc,
-                    message = (_resp.isSucc ? "分片上传成功" : "分片上传失败"),
-                    md5 = _resp.md5,
-                    seq = _resp.seq
+                    isSucc = partResponse.isSucc,
+                    message = (partResponse.isSucc ? "分片上传成功" : "分片上传失败"),
+                    md5 = partResponse.md5,
+                    seq = partResponse.seq
                 };
             }
             else
@@ -469,8 +462,7 @@ public class ZalsafenPanService : IZalsafenPanService
                 HttpContent content = new StringContent(param.ToJson());
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-               var requstUrl = host + CreateUri;
-                var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, requstUrl)
+                var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, host + CreateUri)
                 {
                     Content = content
                 };
@@ -481,16 +473,16 @@ public class ZalsafenPanService : IZalsafenPanService
                 {
                     var res = await msg.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Console.WriteLine("8、友信合并文件返回值 " + res);
-                    var _obj = res.ToObject<ZalsafenCreatFileResponse>();
+                    var createResponse = res.ToObject<ZalsafenCreatFileResponse>();
                     // Only errno 0 is treated as a successful merge. A 2xx response with any other
                     // errno falls through to the failure result.
-                    if (_obj != null && _obj.errno == 0)
+                    if (createResponse != null && createResponse.errno == 0)
                     {
                         return new UploadResult()
                         {
-                            size = _obj.size,
-                            path = _obj.path,
-                            id = _obj.fs_id,
+                            size = createResponse.size,
+                            path = createResponse.path,
+                            id = createResponse.fs_id,
                             host = host,
                             pwd = pwd,
                             isbaidu = 0,
@@ -554,10 +546,10 @@ public class ZalsafenPanService : IZalsafenPanService
             var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var _expr = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                Console.WriteLine(DateTime.Now.ToString() +" 写日志 ：" +  _expr);
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                Console.WriteLine(DateTime.Now.ToString() +" 写日志 ：" +  responseBody);
 
-                return _expr;
+                return responseBody;
 
             }
             else
@@ -597,12 +589,12 @@ public class ZalsafenPanService : IZalsafenPanService
             var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var _expr = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                Console.WriteLine(DateTime.Now.ToString() + " 开始上传 id号：" + _expr);
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                Console.WriteLine(DateTime.Now.ToString() + " 开始上传 id号：" + responseBody);
 
                 // The response body is parsed as the new log id. Any failure returns 0, so callers
                 // cannot tell a failure apart from an id of 0.
-                return _expr.ToInt64();
+                return responseBody.ToInt64();
 
             }
             else
@@ -626,27 +618,27 @@ public class ZalsafenPanService : IZalsafenPanService
     {
         try
         {
-            var _userId = JwtPayloadParser.GetClaimValue<long>(_zalsafenOption.AccessToken, "UserId");
+            var userId = JwtPayloadParser.GetClaimValue<long>(_zalsafenOption.AccessToken, "UserId");
             // 获取当前程序所在的驱动器名称
             var driveName = Path.GetPathRoot(AppContext.BaseDirectory); // 返回类似 "C:\" 的字符串
 
             Console.WriteLine("每隔半小时上报 " + driveName);
             // If the path root is null, the root falls back to the C: drive.
             var driveInfo = new DriveInfo(driveName??"C:");
-            long _total = driveInfo.TotalSize;
+            long total = driveInfo.TotalSize;
             // Used space is the total minus the space free to the current user, so per-user quotas
             // count as used.
-            long _used = _total - driveInfo.AvailableFreeSpace;
+            long used = total - driveInfo.AvailableFreeSpace;
 
             var httpClient = _httpClientFactory.CreateClient("zalsafen");
 
             HttpContent content = new StringContent(new Dictionary<string, string>()
             {
-                {"userId",_userId.ToString()},
+                {"userId",userId.ToString()},
                 {"machineName", $"{Environment.MachineName}_{Utils.GetPrimaryMacAddress()}"},
                 {"softType",type.ToString()},
-                {"totalSpace",  _total.ToString() },
-                {"usedSpace",  _used.ToString() }
+                {"totalSpace",  total.ToString() },
+                {"usedSpace",  used.ToString() }
             }.ToJson());
             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
@@ -661,10 +653,10 @@ public class ZalsafenPanService : IZalsafenPanService
             var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var _expr = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                Console.WriteLine(DateTime.Now.ToString() + " 每隔半小时上报：" + _expr);
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                Console.WriteLine(DateTime.Now.ToString() + " 每隔半小时上报：" + responseBody);
 
-                return _expr;
+                return responseBody;
 
             }
             else
