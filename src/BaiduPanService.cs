@@ -227,7 +227,7 @@ namespace IxnoLio.Backup.Core
             }
 
             //合并文件
-            return await MergetFile(logId, remotePath, sizeTotal, block_list, uploadid, host, pwd);
+            return await MergeFile(logId, remotePath, sizeTotal, block_list, uploadid, host, pwd);
 
         }
 
@@ -576,7 +576,7 @@ namespace IxnoLio.Backup.Core
         /// <summary>
         /// 合并百度云盘文件
         /// </summary>
-        private async Task<UploadResult> MergetFile(long logId, string remotePath, string size, string block_list, string uploadid, string host, string pwd)
+        private async Task<UploadResult> MergeFile(long logId, string remotePath, string size, string block_list, string uploadid, string host, string pwd)
         {
             try
             {

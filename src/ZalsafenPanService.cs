@@ -218,7 +218,7 @@ public class ZalsafenPanService : IZalsafenPanService
         #endregion
         Console.WriteLine("5、合并文件开始 " + DateTime.Now.ToString() + " -- " + host);
 
-        return  await MergetFile(logId, host, remotePath, size, block_list, uploadid, pwd);
+        return  await MergeFile(logId, host, remotePath, size, block_list, uploadid, pwd);
     }
 
     #region 私有处理
@@ -438,7 +438,7 @@ public class ZalsafenPanService : IZalsafenPanService
     }
     #endregion
 
-        private async Task<UploadResult> MergetFile(long logId, string host, string remotePath, string size, string block_list, string uploadid, string pwd)
+        private async Task<UploadResult> MergeFile(long logId, string host, string remotePath, string size, string block_list, string uploadid, string pwd)
         {
             try
             {
