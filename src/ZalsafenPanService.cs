@@ -73,8 +73,8 @@ public class ZalsafenPanService : IZalsafenPanService
         // A non-success HTTP status leaves the current option and zalsafen.json unchanged.
         if (response.IsSuccessStatusCode)
         {
-            var nodeVal = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
-            var loginResponse = nodeVal.ToObject<ZalsafenLoginRespone>();
+            var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
+            var loginResponse = responseBody.ToObject<ZalsafenLoginRespone>();
             // A rejected login stores IsUse = 0 with empty tokens and persists that state. Any
             // previous tokens are therefore lost.
             if (loginResponse != null && loginResponse.code == 200)
